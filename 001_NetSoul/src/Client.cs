@@ -176,14 +176,9 @@ namespace NetSoul
 				{
 					if (!tcpClient.Connected || tcpClient.Available == 0)
 					{
-						// A LoggedOut state here means LogOut or an error already closed the
-						// connection, so only LoggedOut is raised; otherwise the drop was
-						// unexpected.
-						if (connectionStatus == ConnectionStatus.LoggedOut)
-						{
-							OnLoggedOut();
-						}
-						else
+						// A LoggedOut state here means LogOut already closed the connection and
+						// raised LoggedOut; otherwise the drop was unexpected.
+						if (connectionStatus != ConnectionStatus.LoggedOut)
 						{
 							CloseConnection();
 							OnConnectionLost();
