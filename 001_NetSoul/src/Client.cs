@@ -185,19 +185,25 @@ namespace NetSoul
 						}
 						return;
 					}
-					// The line is split on single spaces, so every field index used below assumes
-					// no spaces inside a field.
-					string line = streamReader.ReadLine();
-					string[] response = line.Split(' ');
-					try
+					// Poll only sees bytes still on the socket, so every line the StreamReader
+					// already holds in its buffer is processed before polling again.
+					do
 					{
-						ProcessResponse(response);
+						// The line is split on single spaces, so every field index used below assumes
+						// no spaces inside a field.
+						string line = streamReader.ReadLine();
+						string[] response = line.Split(' ');
+						try
+						{
+							ProcessResponse(response);
+						}
+						catch (Exception e)
+						{
+							CloseConnection();
+							OnLoginFailure(new LoginFailureEventArgs(e));
+						}
 					}
-					catch (Exception e)
-					{
-						CloseConnection();
-						OnLoginFailure(new LoginFailureEventArgs(e));
-					}
+					while (tcpClient.Connected && streamReader.Peek() >= 0);
 				}
 			}
 		}

@@ -39,7 +39,7 @@ namespace NetSoulServer
 
 		public Server(TextWriter log, int port, params string[] logins)
 		{
-			this.log = TextWriter.Synchronized(log);
+			this.log = log;
 			this.logins = logins;
 			listener = new TcpListener(IPAddress.Loopback, port);
 		}
@@ -93,7 +93,7 @@ namespace NetSoulServer
 			else if (words[0] == "mail" && words.Length == 4)
 				Mail(words[1], words[2], words[3]);
 			else
-				log.WriteLine("commands: ping | mail <login> <from> <subject...>");
+				Log("commands: ping | mail <login> <from> <subject...>");
 		}
 
 		private void Accept()
@@ -134,7 +134,7 @@ namespace NetSoulServer
 				string line;
 				while ((line = reader.ReadLine()) != null)
 				{
-					log.WriteLine("{0} < {1}", session.Id, line);
+					Log("{0} < {1}", session.Id, line);
 					lock (sessions)
 						Process(session, line.Split(' '));
 				}
@@ -149,7 +149,7 @@ namespace NetSoulServer
 			{
 				sessions.Remove(session);
 				tcpClient.Close();
-				log.WriteLine("{0} closed", session.Id);
+				Log("{0} closed", session.Id);
 				if (session.Login != null)
 					Notify(session, "logout");
 			}
@@ -236,9 +236,16 @@ namespace NetSoulServer
 				Send(s, string.Format("user_cmd {0} | {1}", Sender(about), what));
 		}
 
+		/// <summary>Writes a line to the log, locked on it so that a reader may lock it too.</summary>
+		private void Log(string format, params object[] args)
+		{
+			lock (log)
+				log.WriteLine(format, args);
+		}
+
 		private void Send(Session session, string line)
 		{
-			log.WriteLine("{0} > {1}", session.Id, line);
+			Log("{0} > {1}", session.Id, line);
 			try
 			{
 				session.Writer.WriteLine(line);
