@@ -50,9 +50,11 @@ namespace NetSoul
 					throw new Exception("Socks: None of the authentication method was accepted by proxy server.");
 				}
 				// Credentials are sent whenever a username is given, whichever method the proxy
-				// picked. BinaryWriter.Write(string) prefixes each string with its length, which
-				// matches the one-byte length only for strings shorter than 128 bytes.
+				// picked: the sub-negotiation version 1, then each string. BinaryWriter.Write(string)
+				// prefixes each string with its length, which matches the one-byte length only for
+				// strings shorter than 128 bytes.
 				if (userName.Length > 0) {
+					w.Write((byte)0x01);
 					w.Write(userName);
 					w.Write(password);
 					responce = r.ReadBytes(2);
