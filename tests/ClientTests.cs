@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Concurrent;
+using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using NetSoul;
 using NetSoulServer;
@@ -16,6 +19,7 @@ namespace NetSoul.Tests
 		private readonly BlockingCollection<string> seen = new BlockingCollection<string>();
 		private readonly string me = Environment.UserName;
 		private int sessions;
+		private Process dante;
 
 		public ClientTests()
 		{
@@ -26,11 +30,13 @@ namespace NetSoul.Tests
 		public void Dispose()
 		{
 			server.Stop();
+			if (dante != null)
+				dante.Kill();
 		}
 
-		private Client NewClient(int port)
+		private Client NewClient(int port, ProxyConfig proxy = null)
 		{
-			Client client = new Client(new ClientConfig("127.0.0.1", port, "room42", "some data!", null));
+			Client client = new Client(new ClientConfig("127.0.0.1", port, "room42", "some data!", proxy));
 			client.StatusChanged += (s, e) => events.Add("status " + e.Status);
 			client.LoggedIn += (s, e) => events.Add("logged in");
 			client.LoggedOut += (s, e) => events.Add("logged out");
@@ -64,9 +70,9 @@ namespace NetSoul.Tests
 				return log.ToString();
 		}
 
-		private Client LoggedInClient()
+		private Client LoggedInClient(ProxyConfig proxy = null)
 		{
-			Client client = NewClient(server.Port);
+			Client client = NewClient(server.Port, proxy);
 			client.LogIn();
 			Assert.Equal("status Active", Next());
 			Assert.Equal("logged in", Next());
@@ -247,6 +253,55 @@ namespace NetSoul.Tests
 			int serverNow = client.DateTimeToUnixTimestamp(DateTime.UtcNow);
 			Assert.InRange(serverNow, server.Now() - 2, server.Now() + 2);
 			Assert.InRange(client.UnixTimestampToDateTime(serverNow), DateTime.UtcNow.AddSeconds(-2), DateTime.UtcNow.AddSeconds(2));
+		}
+	
+		/// <summary>Starts Debian's danted on a free loopback port with the given socksmethod.</summary>
+		private int StartDante(string method)
+		{
+			TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+			probe.Start();
+			int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+			probe.Stop();
+			string conf = Path.GetTempFileName();
+			File.WriteAllText(conf, string.Join("\n",
+				"logoutput: stderr",
+				"internal: 127.0.0.1 port = " + port,
+				"external: 127.0.0.1",
+				"socksmethod: " + method,
+				"user.privileged: root",
+				"user.unprivileged: nobody",
+				"client pass { from: 127.0.0.0/8 to: 0.0.0.0/0 }",
+				"socks pass { from: 127.0.0.0/8 to: 0.0.0.0/0 }") + "\n");
+			dante = Process.Start(new ProcessStartInfo("/usr/sbin/danted", "-f " + conf) { UseShellExecute = false });
+			for (int i = 0; i < 50; i++)
+			{
+				try
+				{
+					new TcpClient("127.0.0.1", port).Close();
+					return port;
+				}
+				catch (SocketException)
+				{
+					Thread.Sleep(100);
+				}
+			}
+			throw new TimeoutException("danted did not start");
+		}
+
+		[Fact]
+		public void LogsInThroughDanteWithoutAuthentication()
+		{
+			int port = StartDante("none");
+			Assert.True(LoggedInClient(new ProxyConfig("127.0.0.1", port, "", "")).Connected);
+		}
+
+		[Fact]
+		public void LogsInThroughDanteWithUsernameAndPasswordAndRefusesAWrongOne()
+		{
+			int port = StartDante("username");
+			Assert.True(LoggedInClient(new ProxyConfig("127.0.0.1", port, "netsoulproxy", "proxy-secret")).Connected);
+			Client wrong = NewClient(server.Port, new ProxyConfig("127.0.0.1", port, "netsoulproxy", "wrong"));
+			Assert.Equal("Socks: Bad username/password.", Assert.Throws<Exception>(() => wrong.LogIn()).Message);
 		}
 	}
 }
