@@ -79,7 +79,7 @@ namespace NetSoul
 		{
 			if (imageDic.ContainsKey(login))
 				return imageDic[login];
-			string file = string.Format(@"pictures\{0}.jpg", login);
+			string file = string.Format("pictures{0}{1}.jpg", Path.DirectorySeparatorChar, login);
 			// Rejects logins whose path would resolve outside the pictures folder.
 			if (!IsInsideFolder(file, "pictures"))
 				return null;
