@@ -254,7 +254,7 @@ namespace NetSoul.Tests
 			Assert.InRange(serverNow, server.Now() - 2, server.Now() + 2);
 			Assert.InRange(client.UnixTimestampToDateTime(serverNow), DateTime.UtcNow.AddSeconds(-2), DateTime.UtcNow.AddSeconds(2));
 		}
-	
+
 		/// <summary>Starts Debian's danted on a free loopback port with the given socksmethod.</summary>
 		private int StartDante(string method)
 		{

@@ -75,15 +75,14 @@ namespace NetSoulIntranet
 				// The headers say nothing this stand-in needs.
 			}
 			// A proxy is asked for the whole URL, a server for its path alone.
-			string target = request.Length > 1 ? request[1] : "";
-			if (target.StartsWith("http://"))
-				target = new Uri(target).PathAndQuery;
+			string asked = request.Length > 1 ? request[1] : "";
+			string target = asked.StartsWith("http://") ? new Uri(asked).PathAndQuery : asked;
 			string file = null;
 			if (request[0] == "GET" && target.StartsWith(PhotoPage))
 				file = Path.Combine(folder, Uri.UnescapeDataString(target.Substring(PhotoPage.Length)) + ".jpg");
 			byte[] body = file != null && File.Exists(file) ? File.ReadAllBytes(file) : null;
 			string status = body != null ? "200 OK" : "404 Not Found";
-			log.WriteLine("{0} {1} -> {2}", request[0], request.Length > 1 ? request[1] : "", status);
+			log.WriteLine("{0} {1} -> {2}", request[0], asked, status);
 			byte[] head = Encoding.ASCII.GetBytes(string.Format(
 				"HTTP/1.0 {0}\r\nContent-Type: image/jpeg\r\nContent-Length: {1}\r\nConnection: close\r\n\r\n",
 				status, body != null ? body.Length : 0));
