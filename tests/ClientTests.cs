@@ -267,11 +267,13 @@ namespace NetSoul.Tests
 				"logoutput: stderr",
 				"internal: 127.0.0.1 port = " + port,
 				"external: 127.0.0.1",
+				"external: ::1",
 				"socksmethod: " + method,
 				"user.privileged: root",
 				"user.unprivileged: nobody",
 				"client pass { from: 127.0.0.0/8 to: 0.0.0.0/0 }",
-				"socks pass { from: 127.0.0.0/8 to: 0.0.0.0/0 }") + "\n");
+				"socks pass { from: 127.0.0.0/8 to: 0.0.0.0/0 }",
+				"socks pass { from: 127.0.0.0/8 to: ::/0 }") + "\n");
 			dante = Process.Start(new ProcessStartInfo("/usr/sbin/danted", "-f " + conf) { UseShellExecute = false });
 			for (int i = 0; i < 50; i++)
 			{
@@ -289,10 +291,19 @@ namespace NetSoul.Tests
 		}
 
 		[Fact]
-		public void LogsInThroughDanteWithoutAuthentication()
+		public void LogsInThroughDanteWithoutAuthenticationEvenWithAUserName()
 		{
 			int port = StartDante("none");
 			Assert.True(LoggedInClient(new ProxyConfig("127.0.0.1", port, "", "")).Connected);
+			Assert.True(LoggedInClient(new ProxyConfig("127.0.0.1", port, "netsoulproxy", "proxy-secret")).Connected);
+			// Reached over IPv6, Dante's reply ends in a 16-byte bound address, none of which may stay in the tunnel.
+			TcpListener target = new TcpListener(IPAddress.IPv6Loopback, 0);
+			target.Start();
+			TcpClient tunnel = Socks5.CreateConnection(new IPEndPoint(IPAddress.Loopback, port), (IPEndPoint)target.LocalEndpoint, "", "");
+			using (TcpClient far = target.AcceptTcpClient())
+				far.GetStream().WriteByte(42);
+			Assert.Equal(42, tunnel.GetStream().ReadByte());
+			target.Stop();
 		}
 
 		[Fact]

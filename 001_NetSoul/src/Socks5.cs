@@ -49,11 +49,11 @@ namespace NetSoul
 					tcpClient.Close();
 					throw new Exception("Socks: None of the authentication method was accepted by proxy server.");
 				}
-				// Credentials are sent whenever a username is given, whichever method the proxy
-				// picked: the sub-negotiation version 1, then each string. BinaryWriter.Write(string)
+				// Credentials are sent when the proxy picked username/password: the sub-negotiation
+				// version 1, then each string. BinaryWriter.Write(string)
 				// prefixes each string with its length, which matches the one-byte length only for
 				// strings shorter than 128 bytes.
-				if (userName.Length > 0) {
+				if (responce[1] == 0x02) {
 					w.Write((byte)0x01);
 					w.Write(userName);
 					w.Write(password);
@@ -83,14 +83,22 @@ namespace NetSoul
 				// The port goes out big-endian. The cast to Int16 keeps the same bits for ports
 				// above 32767.
 				w.Write(IPAddress.HostToNetworkOrder((Int16)destEndPoint.Port));
-				// Reads a fixed 10-byte reply, which is the size of a reply carrying an IPv4 bound
-				// address.
-				responce = r.ReadBytes(10);
+				// Reads the reply's first four bytes; the bound address and port follow them.
+				responce = r.ReadBytes(4);
+				if (responce.Length != 4)
+					throw new Exception("Socks: Bad response received from proxy server.");
 				if (responce[1] != 0x00) {
 					tcpClient.Close();
 					// Reply codes above 8 are clamped to the last entry, "Unknown error."
 					throw new Exception("Socks: " + _errorMsgs[Math.Min((int)responce[1], _errorMsgs.Length - 1)]);
 				}
+				// Skips the bound address (4 bytes for IPv4, 16 for IPv6, or a length byte and a
+				// domain name) and the 2-byte port, so none of the reply stays in the tunnel.
+				r.ReadBytes((responce[3] == 0x04 ? 16 : responce[3] == 0x03 ? r.ReadByte() : 4) + 2);
+			}
+			catch {
+				tcpClient.Close();
+				throw;
 			}
 			finally {
 				if (stream != null)
