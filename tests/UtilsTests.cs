@@ -63,6 +63,10 @@ namespace NetSoul.Tests
 			Location inside = new Location { Address = new IPAddress(sameNetwork).ToString(), Description = "Lab 42", NetMask = 24 };
 			Assert.Equal("Lab 42", LocationFrom(outside, inside));
 			Assert.Equal("Not at school", LocationFrom(outside));
+			// A /32 entry holds its own host alone.
+			Location next = new Location { Address = inside.Address, Description = "Next host", NetMask = 32 };
+			Location self = new Location { Address = own.ToString(), Description = "This host", NetMask = 32 };
+			Assert.Equal("This host", LocationFrom(next, self, inside));
 		}
 
 		/// <summary>Runs the test in a new working folder, with the intranet stand-in serving the

@@ -38,9 +38,8 @@ namespace NetSoul
 				try
 				{
 					XmlSerializer xml = new XmlSerializer(typeof(Location[]));
-					Stream stream = File.OpenRead("locations.xml");
-					locations = (Location[])xml.Deserialize(stream);
-					stream.Close();
+					using (Stream stream = File.OpenRead("locations.xml"))
+						locations = (Location[])xml.Deserialize(stream);
 				}
 				catch
 				{
@@ -56,8 +55,8 @@ namespace NetSoul
 					IPAddress ip = IPAddress.Parse(loc.Address);
 					// Keeps the low NetMask bits. With little-endian byte order these are the
 					// first octets, so NetMask 24 gives 0x00FFFFFF and compares the first three
-					// octets.
-					int maskNet = (1 << loc.NetMask) - 1;
+					// octets. The shift is done in 64 bits so that NetMask 32 keeps all four.
+					int maskNet = (int)((1L << loc.NetMask) - 1);
 					int ipAddress = BitConverter.ToInt32(ip.GetAddressBytes(), 0);
 
 					foreach (IPAddress host in hosts)
@@ -95,6 +94,10 @@ namespace NetSoul
 				catch
 				{
 					return null;
+				}
+				finally
+				{
+					wb.Dispose();
 				}
 			}
 			// Image.FromFile keeps the file open while the cached image lives.
