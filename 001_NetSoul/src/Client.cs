@@ -199,8 +199,13 @@ namespace NetSoul
 						}
 						catch (Exception e)
 						{
+							// After login the failure loses a working session; before it, the login fails.
+							bool loggedIn = Connected;
 							CloseConnection();
-							OnLoginFailure(new LoginFailureEventArgs(e));
+							if (loggedIn)
+								OnConnectionLost();
+							else
+								OnLoginFailure(new LoginFailureEventArgs(e));
 						}
 					}
 					while (tcpClient.Connected && streamReader.Peek() >= 0);
@@ -391,7 +396,18 @@ namespace NetSoul
 		
 		private void OnSendCommand(IAsyncResult ar)
 		{
-			streamWriter.BaseStream.EndWrite(ar);
+			// LogOut or a lost connection may close the stream while a write is pending; the
+			// failed write is dropped, as an exception here would end the process.
+			try
+			{
+				streamWriter.BaseStream.EndWrite(ar);
+			}
+			catch (IOException)
+			{
+			}
+			catch (ObjectDisposedException)
+			{
+			}
 		}
 		
 		public void SendUserCommand(string command, string args, params string[] logins)
