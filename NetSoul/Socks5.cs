@@ -41,11 +41,11 @@ namespace NetSoul
 				w.Write((byte)0x02);
 				w.Write((byte)0x00);
 				w.Write((byte)0x02);
-				byte[] responce = r.ReadBytes(2);
-				if (responce.Length != 2)
+				byte[] response = r.ReadBytes(2);
+				if (response.Length != 2)
 					throw new Exception("Socks: Bad response received from proxy server.");
 				// 0xFF means the proxy accepted neither method.
-				if (responce[1] == 0xFF) {
+				if (response[1] == 0xFF) {
 					tcpClient.Close();
 					throw new Exception("Socks: None of the authentication method was accepted by proxy server.");
 				}
@@ -53,14 +53,14 @@ namespace NetSoul
 				// version 1, then each string. BinaryWriter.Write(string)
 				// prefixes each string with its length, which matches the one-byte length only for
 				// strings shorter than 128 bytes.
-				if (responce[1] == 0x02) {
+				if (response[1] == 0x02) {
 					w.Write((byte)0x01);
 					w.Write(userName);
 					w.Write(password);
-					responce = r.ReadBytes(2);
-					if (responce.Length != 2)
+					response = r.ReadBytes(2);
+					if (response.Length != 2)
 						throw new Exception("Socks: Bad response received from proxy server.");
-					if (responce[1] != 0x00) {
+					if (response[1] != 0x00) {
 						tcpClient.Close();
 						throw new Exception("Socks: Bad username/password.");
 					}
@@ -84,17 +84,17 @@ namespace NetSoul
 				// above 32767.
 				w.Write(IPAddress.HostToNetworkOrder((Int16)destEndPoint.Port));
 				// Reads the reply's first four bytes; the bound address and port follow them.
-				responce = r.ReadBytes(4);
-				if (responce.Length != 4)
+				response = r.ReadBytes(4);
+				if (response.Length != 4)
 					throw new Exception("Socks: Bad response received from proxy server.");
-				if (responce[1] != 0x00) {
+				if (response[1] != 0x00) {
 					tcpClient.Close();
 					// Reply codes above 8 are clamped to the last entry, "Unknown error."
-					throw new Exception("Socks: " + _errorMsgs[Math.Min((int)responce[1], _errorMsgs.Length - 1)]);
+					throw new Exception("Socks: " + _errorMsgs[Math.Min(response[1], _errorMsgs.Length - 1)]);
 				}
 				// Skips the bound address (4 bytes for IPv4, 16 for IPv6, or a length byte and a
 				// domain name) and the 2-byte port, so none of the reply stays in the tunnel.
-				r.ReadBytes((responce[3] == 0x04 ? 16 : responce[3] == 0x03 ? r.ReadByte() : 4) + 2);
+				r.ReadBytes((response[3] == 0x04 ? 16 : response[3] == 0x03 ? r.ReadByte() : 4) + 2);
 			}
 			catch {
 				tcpClient.Close();

@@ -86,10 +86,10 @@ namespace NetSoul
 			{
 				if (!Directory.Exists("pictures"))
 					Directory.CreateDirectory("pictures");
-				WebClient wb = new WebClient();
+				WebClient webClient = new WebClient();
 				try
 				{
-					wb.DownloadFile("http://www.school.example/intra/photo.php?login=" + login, file);
+					webClient.DownloadFile("http://www.school.example/intra/photo.php?login=" + login, file);
 				}
 				catch
 				{
@@ -97,7 +97,7 @@ namespace NetSoul
 				}
 				finally
 				{
-					wb.Dispose();
+					webClient.Dispose();
 				}
 			}
 			// Image.FromFile keeps the file open while the cached image lives.
